@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using BaseSymbolStruct = psClick.Readtext.BaseSymbolStruct;
 
 namespace psClick
 {

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Collections;
 
 using System.Text.RegularExpressions;
+using BaseSymbolStruct = psClick.Readtext.BaseSymbolStruct;
 
 namespace psClick
 {

@@ -52,6 +52,7 @@ namespace psClick
             public Char Symbol;
             public Single Ratio;
             public String Image;
+            public PointF DiffRatio;
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
-using static psClick.Helper;
 
 namespace psClick {
   public class Windows {
@@ -70,6 +69,6 @@ namespace psClick {
 
     }
 
-    internal delegate bool EnumWindowProc(IntPtr hWnd, ref ArrayList parameter);
+    internal delegate bool EnumWindowProc(IntPtr hWnd, [MarshalAs(UnmanagedType.IUnknown)] ref ArrayList parameter);
   }
 }

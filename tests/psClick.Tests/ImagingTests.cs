@@ -1,0 +1,116 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Drawing;
+using System.Drawing.Imaging;
+using Xunit;
+using static psClick.Tests.Pictures;
+
+namespace psClick.Tests
+{
+    public class ImagingTests
+    {
+        [Fact]
+        public void MergeImagesAveragesEachChannel()
+        {
+            var merged = Imaging.MergeImages(new[] { Filled(4, 3, Color.FromArgb(100, 50, 10)), Filled(4, 3, Color.FromArgb(201, 151, 31)) }, PixelFormat.Format32bppArgb);
+
+            Assert.Equal(new Size(4, 3), merged.Size);
+            Assert.Equal(Color.FromArgb(255, 150, 100, 20), merged.GetPixel(3, 2));
+            Assert.Null(Imaging.MergeImages(new[] { Filled(4, 3, Color.Red), Filled(3, 4, Color.Red) }, PixelFormat.Format32bppArgb));
+        }
+
+        [Fact]
+        public void FindDynamicAreasGivesTheWindowsThatChanged()
+        {
+            var before = WithTemplates(PixelFormat.Format32bppArgb, 40, 30);
+            var after = WithTemplates(PixelFormat.Format32bppArgb, 40, 30, new Point(20, 10), new Point(2, 22));
+
+            Assert.Equal(new[] { new Rectangle(20, 10, 5, 4), new Rectangle(2, 22, 5, 4) }, Imaging.FindDynamicAreas(before, after, new Size(5, 4), 0, 50, 0));
+            Assert.Equal(new[] { new Rectangle(20, 10, 5, 4) }, Imaging.FindDynamicAreas(before, after, new Size(5, 4), 1, 50, 0));
+            Assert.Empty(Imaging.FindDynamicAreas(before, (Bitmap)before.Clone(), new Size(5, 4), 0, 50, 0));
+        }
+
+        [Fact]
+        public void FindDynamicAreasAnswersNullForBadInput()
+        {
+            var picture = Filled(10, 10, Color.White);
+
+            Assert.Null(Imaging.FindDynamicAreas(null, picture, new Size(2, 2), 0, 50, 0));
+            Assert.Null(Imaging.FindDynamicAreas(picture, Filled(10, 9, Color.White), new Size(2, 2), 0, 50, 0));
+            Assert.Null(Imaging.FindDynamicAreas(picture, picture, new Size(0, 2), 0, 50, 0));
+            Assert.Null(Imaging.FindDynamicAreas(picture, picture, new Size(11, 2), 0, 50, 0));
+        }
+
+        [Fact]
+        public void ImageOverlayBlendsByAlphaAndSkipsTheIgnoredColour()
+        {
+            var picture = Filled(10, 8, Color.White);
+            var overlay = Filled(4, 2, Color.Black);
+            overlay.SetPixel(1, 0, Color.Red);
+
+            Imaging.ImageOverlay(picture, overlay, new Point(2, 3), 0.5f, true, Color.Red);
+
+            Assert.Equal(Color.FromArgb(127, 127, 127), Color.FromArgb(picture.GetPixel(2, 3).ToArgb()));
+            Assert.Equal(Color.FromArgb(127, 127, 127), Color.FromArgb(picture.GetPixel(5, 4).ToArgb()));
+            Assert.Equal(Color.White.ToArgb(), picture.GetPixel(3, 3).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), picture.GetPixel(6, 3).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), picture.GetPixel(2, 5).ToArgb());
+        }
+
+        [Fact]
+        public void ImageOverlayLeavesThePictureForBadInput()
+        {
+            var picture = Filled(10, 8, Color.White);
+
+            Imaging.ImageOverlay(picture, new Bitmap(4, 2, PixelFormat.Format24bppRgb), new Point(2, 3), 0f);
+            Imaging.ImageOverlay(picture, Filled(4, 2, Color.Black), new Point(10, 3), 0f);
+
+            Assert.Equal(Color.White.ToArgb(), picture.GetPixel(2, 3).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), picture.GetPixel(9, 3).ToArgb());
+        }
+
+        static Bitmap Heaps()
+        {
+            var picture = Filled(40, 20, Color.White);
+            using (var g = Graphics.FromImage(picture))
+            {
+                g.FillRectangle(Brushes.Red, 5, 5, 2, 2);
+                g.FillRectangle(Brushes.Blue, 7, 5, 1, 2);
+                g.FillRectangle(Brushes.Red, 30, 10, 1, 1);
+            }
+            return picture;
+        }
+
+        [Fact]
+        public void FindHeapColorFindsGroupsWithTheirColourCounts()
+        {
+            var colours = new List<Color> { Color.Red, Color.Blue };
+
+            var results = Imaging.FindHeapColor(Heaps(), colours, new List<int> { 1, 1 }, 0, 2, new Size(10, 10), new Size(10, 10), 0, 0, 0);
+
+            var heap = Assert.Single(results);
+            Assert.Equal(new Point(5, 5), heap["FirstPixel"]);
+            Assert.Equal(new Point(6, 5), heap["LocationAverage"]);
+            var found = (OrderedDictionary)heap["FoundColors"];
+            Assert.Equal(4, found["FF0000"]);
+            Assert.Equal(2, found["0000FF"]);
+        }
+
+        [Fact]
+        public void FindHeapColorRulesMinColorPixelLimitsAndCount()
+        {
+            var colours = new List<Color> { Color.Red, Color.Blue };
+            var minimums = new List<int> { 1, 1 };
+            var size = new Size(10, 10);
+
+            Assert.Equal(2, Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, size, size, 0, 0, 0).Count);
+            Assert.Single(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, size, size, 0, 0, 1));
+            Assert.Single(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, size, size, 2, 0, 0));
+            Assert.Single(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, size, size, 0, 1, 0));
+            Assert.Null(Imaging.FindHeapColor(Heaps(), colours, new List<int> { 1 }, 0, 1, size, size, 0, 0, 0));
+            Assert.Null(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 3, size, size, 0, 0, 0));
+            Assert.Null(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, new Size(41, 1), size, 0, 0, 0));
+        }
+    }
+}
