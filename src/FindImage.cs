@@ -84,12 +84,12 @@ namespace psClick {
             int width = 0;
             int height = 0;
             if (outScreen) {
-            	// With outScreen the image is padded on the left and top. A template may then
+            	// With outScreen the image is padded on every side. A template may then
             	// start up to width columns or height rows outside and still reach the required
             	// match count. Example: minPixels 8 and a 4x4 template give width 2 and height 2.
             	width = Convert.ToInt32(Math.Ceiling((double)minPixels / (double)smallBmpHeight));
             	height = Convert.ToInt32(Math.Ceiling((double)minPixels / (double)smallBmpWidth));
-            	Bitmap bmp = new Bitmap(bigBmp.Width + width, bigBmp.Height + height);
+            	Bitmap bmp = new Bitmap(bigBmp.Width + width * 2, bigBmp.Height + height * 2);
             	Graphics graph = Graphics.FromImage(bmp);
             	graph.DrawImage(bigBmp, width, height);
             	// Disposes the caller's bitmap and replaces it with the padded copy. The caller
@@ -101,10 +101,10 @@ namespace psClick {
             }
             // Фильтр по размеру шаблона на большом полотне
             int sRows = bigBmp.Height;
-            // Number of left positions at which the template fits horizontally. The extra width
-            // counts the padded columns.
-            int sColums = bigBmp.Width - smallBmpWidth + width + 1;
-            int sHeight = sRows - smallBmpHeight + height + 1;
+            // Number of left positions at which the template fits horizontally. The padded
+            // width already holds the columns outside on both sides.
+            int sColums = bigBmp.Width - smallBmpWidth + 1;
+            int sHeight = sRows - smallBmpHeight + 1;
             int sWidth = sColums * 3; // 24 бита = 3 байта
             // Позиция в памяти
             int memOffset = 0;
@@ -245,7 +245,7 @@ namespace psClick {
             		// its start for the next candidate.
             		memOffset += 3;
             	}
-            	if (foundflag) {
+            	if (foundflag && count == 1) {
             		break;
             	}
             	// Skips the unscanned right columns and padding so memOffset reaches the next row
@@ -339,7 +339,7 @@ namespace psClick {
                 if (num == 0)
                 {
                 	if (VersionFind == 1)
-                		return SearchBitmap(Small, Big, Deviation / 255d, Accuracy, (ushort)CountImage, Color.FromArgb(FonColor), withDuplicates, outScreen);
+                		return SearchBitmap(Small, Big, Deviation / 255d, Accuracy, (ushort)CountImage, FonColor > -1 ? ColorTranslator.FromWin32(FonColor) : (Color?)null, withDuplicates, outScreen);
                 	else
                 		return FindBitmap(Small, Big, CountImage, Accuracy, Deviation, CountAttempts, FonColor);
                 }
@@ -354,7 +354,7 @@ namespace psClick {
                         Bitmap BigTmp = new Bitmap(bitmapParts[i]);
                         Bitmap SmallTmp = new Bitmap(Small);
                         if (VersionFind == 1)
-                        	t[i] = new Task<List<Hashtable>>(() => SearchBitmap(SmallTmp, BigTmp, Deviation / 255d, Accuracy, (ushort)CountImage, Color.FromArgb(FonColor), withDuplicates, outScreen, true));
+                        	t[i] = new Task<List<Hashtable>>(() => SearchBitmap(SmallTmp, BigTmp, Deviation / 255d, Accuracy, (ushort)CountImage, FonColor > -1 ? ColorTranslator.FromWin32(FonColor) : (Color?)null, withDuplicates, outScreen, true));
                         else
                         	t[i] = new Task<List<Hashtable>>(() => FindBitmap(SmallTmp, BigTmp, CountImage, Accuracy, Deviation, CountAttempts, FonColor, true));
                     }
@@ -430,7 +430,7 @@ namespace psClick {
                         bitmapParts[k]?.Dispose();
                     }
 
-                    return resultList;
+                    return CountImage > 0 ? resultList.Take(CountImage).ToList() : resultList;
                 }
             }
         }
@@ -1124,12 +1124,12 @@ namespace psClick {
                                 }
                                 // If the computed X lies right of the first matched pixel's
                                 // column, the linear index wrapped across a row. The template
-                                // therefore hangs off the left edge, so X goes negative and Y is
-                                // taken from the first matched pixel's row.
+                                // therefore hangs off the left edge, so X goes negative and Y
+                                // moves back down to the row it wrapped from.
                                 if (point.X > ct % bigWidth)
                                 {
                                     point.X -= bigWidth;
-                                    point.Y = ct / bigWidth;
+                                    point.Y += 1;
                                 }
                                 // Результат считается уникальным
                                 bool newRes = true;

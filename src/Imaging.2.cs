@@ -93,13 +93,16 @@ namespace psClick
                 // Смешиваем пиксели
                 for (int i = 0; i < ImageArray.Length; i += 4)
                 {
+                    // The patch may be clipped narrower than the overlay, so the overlay pixel
+                    // is found by row and column in its own stride.
+                    int o = i / ImageData.Stride * ParamOverlayData.Stride + i % ImageData.Stride;
                     // Если устанволен ignoreColor
                     if (IgnoreColor)
                     {
                         // Сопоставляем значения
-                        if (color?.R == ParamOverlayArray[i + 2] &&  
-                            color?.G == ParamOverlayArray[i + 1] && 
-                            color?.B == ParamOverlayArray[i])
+                        if (color?.R == ParamOverlayArray[o + 2] &&  
+                            color?.G == ParamOverlayArray[o + 1] && 
+                            color?.B == ParamOverlayArray[o])
                         {
                             // When a colour is ignored, the base pixel is left as it is; with
                             // color null every comparison is false, so nothing is skipped.
@@ -109,14 +112,14 @@ namespace psClick
 
                     // Подсчитываем получившуюся прозрачность
                     ImageArray[i + 2] = (byte)
-                        (alpha * ImageArray[i + 2] + (1 - alpha) * ParamOverlayArray[i + 2]);
+                        (alpha * ImageArray[i + 2] + (1 - alpha) * ParamOverlayArray[o + 2]);
                     // alpha weights the base image, not the overlay. With alpha 0.25, base 200 and
                     // overlay 100: 0.25*200 + 0.75*100 = 125. Values of alpha outside 0..1 wrap
                     // when cast to byte.
                     ImageArray[i + 1] = (byte)
-                        (alpha * ImageArray[i + 1] + (1 - alpha) * ParamOverlayArray[i + 1]);
+                        (alpha * ImageArray[i + 1] + (1 - alpha) * ParamOverlayArray[o + 1]);
                     ImageArray[i] = (byte)
-                        (alpha * ImageArray[i] + (1 - alpha) * ParamOverlayArray[i]);
+                        (alpha * ImageArray[i] + (1 - alpha) * ParamOverlayArray[o]);
                 }
                 // Присваиваем изображению (ImagePtr) массив (ImageArray)
                 Marshal.Copy(ImageArray, 0, ImagePtr, Imagelength);
@@ -397,9 +400,8 @@ namespace psClick
                             // Проверка условия по MinPixel и MaxPixel
                             // Подсчитываем все существующие пиксели в цветах карты 
                             int countPixels_ = 0;
-                            // This sums the first allcallcolor entries by index, not only those of
-                            // the colours that qualified.
-                            for (int k = 0; k < allcallcolor; k++) countPixels_ += arrayCountPixelColor[k];
+                            // This sums the counts of all the group's colours.
+                            for (int k = 0; k < cfact; k++) countPixels_ += arrayCountPixelColor[k];
                             if (MinPixel != 0) // Если равно 0 то не проверяем
                             {
                                 if (countPixels_ < MinPixel) ifCorrect = false;

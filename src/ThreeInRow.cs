@@ -447,6 +447,7 @@ namespace psClick
                     {
                         BestValue = (int)ListMove[i]["TotalItems"];
                         BestValue1 = start.Y;
+                        BestIndex = i;
                     }
                     if ((end.Y > BestValue1) || ((end.Y == BestValue1) && ((int)ListMove[i]["TotalItems"] > BestValue)))
                     {

@@ -81,6 +81,34 @@ namespace psClick.Tests
         }
 
         [Fact]
+        public void SearchBitmapGoesOnPastARowWhoseLastPositionMatched()
+        {
+            var results = FindImage.SearchBitmap(Template(Rgb24), WithTemplates(Rgb24, 60, 40, new Point(55, 7), new Point(10, 25)), 0, 100, 5, null, false, false);
+
+            Assert.Equal(new[] { new Point(55, 7), new Point(10, 25) }, Locations(results));
+        }
+
+        [Fact]
+        public void SearchBitmapWithOutScreenReadsOnlyInsideThePicture()
+        {
+            // Half of the accuracy lets the tall template hang 50 rows off the bottom edge, which
+            // the padding below the picture must hold.
+            var big = new Bitmap(1000, 1000, Rgb24);
+            using (var g = Graphics.FromImage(big))
+            {
+                g.Clear(Color.White);
+                g.FillRectangle(Brushes.Red, 500, 900, 1, 100);
+            }
+            var template = new Bitmap(1, 100, Rgb24);
+            using (var g = Graphics.FromImage(template))
+                g.Clear(Color.Red);
+
+            var results = FindImage.SearchBitmap(template, big, 0, 50, 5, null, false, true);
+
+            Assert.Equal(new[] { new Point(500, 850), new Point(500, 950) }, Locations(results));
+        }
+
+        [Fact]
         public void FindBitmapMultiThreadingFindsEveryCopyWithEitherVersion()
         {
             var places = new[] { new Point(5, 7), new Point(50, 25) };
@@ -100,6 +128,43 @@ namespace psClick.Tests
             Assert.Null(FindImage.FindBitmapMultiThreading(Template(Rgb24, 70, 4), big24, 0, 100, 0, 0, -1, 2, false, false, 1));
             Assert.Null(FindImage.FindBitmapMultiThreading(Template(Rgb24), big24, 0, 0, 0, 0, -1, 2, false, false, 1));
             Assert.Null(FindImage.FindBitmapMultiThreading(Template(Rgb24), big24, 0, 100, 256, 0, -1, 2, false, false, 1));
+        }
+
+        [Fact]
+        public void FindBitmapMultiThreadingStopsAtTheCountWithSeveralThreads()
+        {
+            var places = new[] { new Point(5, 7), new Point(50, 25) };
+
+            Assert.Single(FindImage.FindBitmapMultiThreading(Template(Rgb24), WithTemplates(Rgb24, 60, 40, places), 1, 100, 0, 0, -1, 2, false, false, 1));
+            Assert.Single(FindImage.FindBitmapMultiThreading(Template(Argb32), WithTemplates(Argb32, 60, 40, places), 1, 100, 0, 0, -1, 2, false, false, 2));
+        }
+
+        [Fact]
+        public void FindBitmapMultiThreadingPassesTheBackgroundColourToSearchBitmap()
+        {
+            var template = Template(Rgb24);
+            template.SetPixel(2, 2, Color.White);
+            var big = WithTemplates(Rgb24, 60, 40, new Point(5, 7));
+
+            // -1 is no background: the template's white pixel is compared like any colour.
+            big.SetPixel(7, 9, Color.Black);
+            Assert.Empty(FindImage.FindBitmapMultiThreading(template, (Bitmap)big.Clone(), 0, 100, 0, 0, -1, 1, false, false, 1));
+            // 0x0000FF is red in FindBitmap's order (red in the low byte): a spoiled red pixel is
+            // skipped.
+            big.SetPixel(7, 9, Color.White);
+            big.SetPixel(5, 7, Color.Black);
+            Assert.Equal(new Point(5, 7), Assert.Single(FindImage.FindBitmapMultiThreading(template, big, 0, 100, 0, 0, 0x0000FF, 2, false, false, 1))["Location"]);
+        }
+
+        [Fact]
+        public void FindBitmapReportsATemplateCutByTheLeftEdgeWhereItIs()
+        {
+            Assert.Equal(new Point(-1, -1), Assert.Single(FindImage.FindBitmap(Template(Argb32), WithTemplates(Argb32, 30, 20, new Point(-1, -1)), 0, 60, 0, 0, -1))["Location"]);
+
+            var big = WithTemplates(Argb32, 30, 20, new Point(-1, 7));
+            for (int x = 0; x < 4; x++)
+                big.SetPixel(x, 7, Color.White);
+            Assert.Equal(new Point(-1, 7), Assert.Single(FindImage.FindBitmap(Template(Argb32), big, 0, 60, 0, 0, -1))["Location"]);
         }
 
         [Fact]

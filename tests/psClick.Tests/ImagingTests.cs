@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Linq;
 using Xunit;
 using static psClick.Tests.Pictures;
 
@@ -70,6 +71,23 @@ namespace psClick.Tests
             Assert.Equal(Color.White.ToArgb(), picture.GetPixel(9, 3).ToArgb());
         }
 
+        [Fact]
+        public void ImageOverlayClippedAtTheRightEdgeKeepsTheOverlayRows()
+        {
+            var picture = Filled(10, 8, Color.White);
+            var overlay = new Bitmap(4, 2, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < 2; y++)
+                for (int x = 0; x < 4; x++)
+                    overlay.SetPixel(x, y, Color.FromArgb(10 + x, 20 * y, 0));
+
+            Imaging.ImageOverlay(picture, overlay, new Point(8, 0), 0f);
+
+            Assert.Equal(Color.FromArgb(10, 0, 0).ToArgb(), picture.GetPixel(8, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(11, 0, 0).ToArgb(), picture.GetPixel(9, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(10, 20, 0).ToArgb(), picture.GetPixel(8, 1).ToArgb());
+            Assert.Equal(Color.FromArgb(11, 20, 0).ToArgb(), picture.GetPixel(9, 1).ToArgb());
+        }
+
         static Bitmap Heaps()
         {
             var picture = Filled(40, 20, Color.White);
@@ -108,6 +126,18 @@ namespace psClick.Tests
             Assert.Single(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, size, size, 0, 0, 1));
             Assert.Single(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, size, size, 2, 0, 0));
             Assert.Single(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, size, size, 0, 1, 0));
+
+            // MinPixel counts the pixels of all the group's colours, not only of the first ones.
+            var picture = Filled(40, 20, Color.White);
+            using (var g = Graphics.FromImage(picture))
+            {
+                g.FillRectangle(Brushes.Red, 5, 5, 3, 1);
+                g.FillRectangle(Brushes.Blue, 8, 5, 2, 1);
+                g.FillRectangle(Brushes.Red, 25, 5, 1, 1);
+                g.FillRectangle(Brushes.Blue, 26, 5, 4, 1);
+            }
+            var heaps = Imaging.FindHeapColor(picture, colours, new List<int> { 4, 1 }, 0, 1, size, size, 4, 0, 0);
+            Assert.Equal(new object[] { new Point(5, 5), new Point(25, 5) }, heaps.Select(h => h["FirstPixel"]));
             Assert.Null(Imaging.FindHeapColor(Heaps(), colours, new List<int> { 1 }, 0, 1, size, size, 0, 0, 0));
             Assert.Null(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 3, size, size, 0, 0, 0));
             Assert.Null(Imaging.FindHeapColor(Heaps(), colours, minimums, 0, 1, new Size(41, 1), size, 0, 0, 0));

@@ -91,6 +91,14 @@ namespace psClick.Tests
         }
 
         [Fact]
+        public void FindBestMoveCriteria4TakesTheMoveWhoseStartCellIsLowest()
+        {
+            var moves = new List<Hashtable> { Move(0, 0, 0, 1, 3), Move(2, 5, 3, 5, 4), Move(1, 2, 1, 3, 5) };
+
+            Assert.Same(moves[1], ThreeInRow.FindBestMove(moves, 4));
+        }
+
+        [Fact]
         public void FindBestMoveAnswersNullWhenNothingFits()
         {
             var moves = new List<Hashtable> { Move(0, 0, 0, 1, 3) };
