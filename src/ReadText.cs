@@ -746,9 +746,9 @@ namespace psClick
                                 TDifferensSum3 -= 100f - (((SumWhite2) * 100f) / SumAllWhite2);
                             float ResolutionMass2 = ((Math.Abs(BaseSymbol[i].DiffRatio.X - PointsCenterInputBitmap2.X) + Math.Abs(BaseSymbol[i].DiffRatio.Y - PointsCenterInputBitmap2.Y)) * MassRatio);
                             float PercentSameDown = TDifferensSum3 - (100f - (100f / DiffRatio2)) - ResolutionMass2;
-                            if (PercentSameDown > PercentSame3)
+                            if (PercentSameDown > PercentSame5)
                             {
-                                PercentSame3 = PercentSameDown;
+                                PercentSame5 = PercentSameDown;
                             }
                         }
                         // An upward merge wins only when it beats that average and meets the
@@ -1276,7 +1276,7 @@ namespace psClick
                     else if (ReturnString[i] == '\r')
                     {
                         TmpHashTable["Symbol"] = '\r'; Result.Insert(i, TmpHashTable);
-                        TmpHashTable["Symbol"] = '\n'; i++; Result.Insert(i, TmpHashTable);
+                        TmpHashTable = new Hashtable(TmpHashTable, StringComparer.Create(System.Globalization.CultureInfo.CurrentCulture, true)) { ["Symbol"] = '\n' }; i++; Result.Insert(i, TmpHashTable);
                     }
                 }
             }
@@ -1649,7 +1649,6 @@ namespace psClick
                 for (int i = 0; i < WidthHeigh; i++)
                     BmpNew[i % bmpX, i / bmpX] = Bmp[i % Sizex, i / Sizex];
             }
-            SmoothingOutPut.UnlockBits(bmpData2);
             if (Smoothing == 1)
             {
                 int TimesSmoothingGaus = SmoothingGaus;
@@ -2044,6 +2043,7 @@ namespace psClick
                 }
             }
             System.Runtime.InteropServices.Marshal.Copy(rgbValues2, 0, ptr2, bytes2);
+            SmoothingOutPut.UnlockBits(bmpData2);
             GSmoothingOutPut.Dispose();
             Copyimg.Dispose();
             BrushBlack.Dispose();
@@ -2294,10 +2294,10 @@ namespace psClick
                                             Symbol = SymbolsSub[J2].Symbol,
                                             Percent = SymbolsSub[J2].Percent,
                                             Location = new Point(ContourImgTest[J].RectangleSymbol.X - 1 +
-                                              ListSymbols[i].Location.X, ContourImgTest[J].RectangleSymbol.X - 1 +
+                                              ListSymbols[i].Location.X, ContourImgTest[J].RectangleSymbol.Y - 1 +
                                               ListSymbols[i].Location.Y),
-                                            Width = SymbolsSub[J2].Width + SymbolsSub[J2 + 1].Width,
-                                            Height = SymbolsSub[J2].Height + SymbolsSub[J2 + 1].Height,
+                                            Width = SymbolsSub[J2].Width,
+                                            Height = SymbolsSub[J2].Height,
                                             TypeSymbol = 4
                                         });
                                         J += 2;

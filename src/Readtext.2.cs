@@ -191,6 +191,7 @@ namespace psClick
 
                 FirstPercent = 0.0f;
                 SecondPercent = 0.0f;
+                FirstSymbol = SecondSymbol = '\0';
                 String ImgStrPlus = "";
                 if (Detection)
                 {
@@ -268,7 +269,7 @@ namespace psClick
                     }
 
                     // Only scores above 0 are kept. If no template scores above 0, FirstSymbol
-                    // keeps its value from an earlier box, or '\0' for the first box.
+                    // stays '\0' and nothing is added for this box.
                     if ((Count / PercentRatio) > FirstPercent)
                     {
                         FirstPercent = Count / PercentRatio;
@@ -748,7 +749,6 @@ namespace psClick
             Int32 NEWIMGbytes = Math.Abs(NEWIMGbmpData.Stride) * NewImgH;
             Byte[] NEWIMGdata = new Byte[NEWIMGbytes];
             Marshal.Copy(NEWIMGptr, NEWIMGdata, 0, NEWIMGbytes);
-            NewImg.UnlockBits(NEWIMGbmpData);
             Int32[,] NewImgColor = new Int32[NewImgW, NewImgH];
 
             for (Int32 a = 0; a < NewImgW * NewImgH; a++)
@@ -1061,9 +1061,9 @@ namespace psClick
                 }
             }
 
-            // This writes into memory that was unlocked earlier, so it depends on that pointer
-            // still holding the pixel data.
+            // The bits stay locked until the final pixels are written back.
             Marshal.Copy(NEWIMGdata, 0, NEWIMGptr, NEWIMGbytes);
+            NewImg.UnlockBits(NEWIMGbmpData);
             gr.Dispose();
             Img.Dispose();
 
