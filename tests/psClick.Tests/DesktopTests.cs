@@ -8,6 +8,7 @@ namespace psClick.Tests
     /// <summary>
     /// Runs on the X display (Xvfb) with a real form of a known colour.
     /// </summary>
+    [Collection("Screen")]
     public class DesktopTests
     {
         [Fact]
