@@ -191,13 +191,13 @@ namespace SharpDX.DXGI
 
 namespace SharpDX.Direct3D11
 {
-    public enum CpuAccessFlags { None = 0, Read = 0x20000 }
+    public enum CpuAccessFlags { Read = 0x20000 }
 
     public enum BindFlags { None = 0 }
 
     public enum ResourceOptionFlags { None = 0 }
 
-    public enum ResourceUsage { Default = 0, Staging = 3 }
+    public enum ResourceUsage { Staging = 3 }
 
     public enum MapMode { Read = 1 }
 
