@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Drawing;
-using System.Drawing.Imaging;
 using psClick;
 
 namespace Example
@@ -20,7 +19,7 @@ namespace Example
             }
             using (Bitmap desktop = Imaging.GetImageDesktop())
             using (Bitmap file = new Bitmap(args[0]))
-            using (Bitmap picture = file.Clone(new Rectangle(Point.Empty, file.Size), PixelFormat.Format32bppArgb))
+            using (Bitmap picture = new Bitmap(file))
             {
                 var results = FindImage.FindBitmap(picture, desktop, 0, 100, 0, 0, -1);
                 if (results == null || results.Count == 0)

@@ -215,14 +215,13 @@ namespace psClick
                 return null;
             }
 
-            /// Клонируем в Format32bppRgb, тот же Format32bppArgb
+            /// Клонируем в Format32bppArgb, тот же Format32bppRgb
             if (Img.PixelFormat != System.Drawing.Imaging.PixelFormat.Format32bppRgb
                 && Img.PixelFormat != System.Drawing.Imaging.PixelFormat.Format32bppArgb)
             {
                 // Non-32bpp input is converted to a local clone; the caller's bitmap is never
                 // locked or modified.
-                Img = Img.Clone(new System.Drawing.Rectangle(System.Drawing.Point.Empty, Img.Size),
-                    System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                Img = new System.Drawing.Bitmap(Img);
             }
             // Переменные для записи и чтения не трогаемого исходного изображения Img
             int widthImg = Img.Width;

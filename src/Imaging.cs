@@ -173,7 +173,10 @@ namespace psClick
             {
                 // Conversion happens only when the requested format differs from 32bpp ARGB; the
                 // intermediate bitmap is disposed so that only the returned bitmap is left.
-                Bitmap CorrectFormat = ClearImage.Clone(cloneImagesRect, pixelFormat);
+                Bitmap CorrectFormat = new Bitmap(width, height, pixelFormat);
+                BitmapData correctData = CorrectFormat.LockBits(cloneImagesRect, ImageLockMode.WriteOnly, ClearImage.PixelFormat);
+                Marshal.Copy(rgbValues, 0, correctData.Scan0, length);
+                CorrectFormat.UnlockBits(correctData);
                 ClearImage.Dispose();
                 return CorrectFormat;
             }
@@ -243,7 +246,7 @@ namespace psClick
                 rect, PixelFormat.Format32bppArgb);
             // -------------------------------------------------------------------------------
             var FirstImageData = FirstCloneImage.LockBits(rect,
-                ImageLockMode.ReadWrite, FirstCloneImage.PixelFormat);
+                ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             var FirstImagePtr = FirstImageData.Scan0;
             // The comparisons below index with (y * width + x) * 4, which relies on 32bpp rows
             // having no padding.
@@ -253,7 +256,7 @@ namespace psClick
             FirstCloneImage.UnlockBits(FirstImageData);
             // -------------------------------------------------------------------------------
             var SecondImageData = SecondCloneImage.LockBits(rect,
-                ImageLockMode.ReadWrite, SecondCloneImage.PixelFormat);
+                ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             var SecondImagePtr = SecondImageData.Scan0;
             int SecondImagelength = Math.Abs(SecondImageData.Stride) * height;
             var SecondImageArray = new byte[SecondImagelength];

@@ -11,21 +11,26 @@ namespace psClick.Tests
 {
     public class ImagingTests
     {
-        [Fact]
-        public void MergeImagesAveragesEachChannel()
+        [Theory]
+        [InlineData(PixelFormat.Format32bppArgb)]
+        [InlineData(PixelFormat.Format24bppRgb)]
+        public void MergeImagesAveragesEachChannel(PixelFormat format)
         {
-            var merged = Imaging.MergeImages(new[] { Filled(4, 3, Color.FromArgb(100, 50, 10)), Filled(4, 3, Color.FromArgb(201, 151, 31)) }, PixelFormat.Format32bppArgb);
+            var merged = Imaging.MergeImages(new[] { Filled(4, 3, Color.FromArgb(100, 50, 10), format), Filled(4, 3, Color.FromArgb(201, 151, 31), format) }, format);
 
             Assert.Equal(new Size(4, 3), merged.Size);
+            Assert.Equal(format, merged.PixelFormat);
             Assert.Equal(Color.FromArgb(255, 150, 100, 20), merged.GetPixel(3, 2));
             Assert.Null(Imaging.MergeImages(new[] { Filled(4, 3, Color.Red), Filled(3, 4, Color.Red) }, PixelFormat.Format32bppArgb));
         }
 
-        [Fact]
-        public void FindDynamicAreasGivesTheWindowsThatChanged()
+        [Theory]
+        [InlineData(PixelFormat.Format32bppArgb)]
+        [InlineData(PixelFormat.Format24bppRgb)]
+        public void FindDynamicAreasGivesTheWindowsThatChanged(PixelFormat format)
         {
-            var before = WithTemplates(PixelFormat.Format32bppArgb, 40, 30);
-            var after = WithTemplates(PixelFormat.Format32bppArgb, 40, 30, new Point(20, 10), new Point(2, 22));
+            var before = WithTemplates(format, 40, 30);
+            var after = WithTemplates(format, 40, 30, new Point(20, 10), new Point(2, 22));
 
             Assert.Equal(new[] { new Rectangle(20, 10, 5, 4), new Rectangle(2, 22, 5, 4) }, Imaging.FindDynamicAreas(before, after, new Size(5, 4), 0, 50, 0));
             Assert.Equal(new[] { new Rectangle(20, 10, 5, 4) }, Imaging.FindDynamicAreas(before, after, new Size(5, 4), 1, 50, 0));
@@ -88,9 +93,9 @@ namespace psClick.Tests
             Assert.Equal(Color.FromArgb(11, 20, 0).ToArgb(), picture.GetPixel(9, 1).ToArgb());
         }
 
-        static Bitmap Heaps()
+        static Bitmap Heaps(PixelFormat format = PixelFormat.Format32bppArgb)
         {
-            var picture = Filled(40, 20, Color.White);
+            var picture = Filled(40, 20, Color.White, format);
             using (var g = Graphics.FromImage(picture))
             {
                 g.FillRectangle(Brushes.Red, 5, 5, 2, 2);
@@ -100,12 +105,14 @@ namespace psClick.Tests
             return picture;
         }
 
-        [Fact]
-        public void FindHeapColorFindsGroupsWithTheirColourCounts()
+        [Theory]
+        [InlineData(PixelFormat.Format32bppArgb)]
+        [InlineData(PixelFormat.Format24bppRgb)]
+        public void FindHeapColorFindsGroupsWithTheirColourCounts(PixelFormat format)
         {
             var colours = new List<Color> { Color.Red, Color.Blue };
 
-            var results = Imaging.FindHeapColor(Heaps(), colours, new List<int> { 1, 1 }, 0, 2, new Size(10, 10), new Size(10, 10), 0, 0, 0);
+            var results = Imaging.FindHeapColor(Heaps(format), colours, new List<int> { 1, 1 }, 0, 2, new Size(10, 10), new Size(10, 10), 0, 0, 0);
 
             var heap = Assert.Single(results);
             Assert.Equal(new Point(5, 5), heap["FirstPixel"]);

@@ -30,9 +30,9 @@ namespace psClick.Tests
             return bitmap;
         }
 
-        public static Bitmap Filled(int width, int height, Color color)
+        public static Bitmap Filled(int width, int height, Color color, PixelFormat format = PixelFormat.Format32bppArgb)
         {
-            var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+            var bitmap = new Bitmap(width, height, format);
             using (var g = Graphics.FromImage(bitmap))
                 g.Clear(color);
             return bitmap;
