@@ -331,6 +331,8 @@ namespace psClick {
                 var resultList = new List<Hashtable>();
                 var bitmapParts = new List<Bitmap>();
                 var partRects = new List<Rectangle>();
+                // FonColor -1 means no background colour; other values are Win32 colours.
+                Color? bgColor = FonColor > -1 ? ColorTranslator.FromWin32(FonColor) : (Color?)null;
                 // Если потоков больше 1, то разбиваем изображение
                 if (CountThread > 1) SplitImage(Big, Small.Size, bitmapParts, partRects, CountThread);
                 // Количество заданий
@@ -339,7 +341,7 @@ namespace psClick {
                 if (num == 0)
                 {
                 	if (VersionFind == 1)
-                		return SearchBitmap(Small, Big, Deviation / 255d, Accuracy, (ushort)CountImage, FonColor > -1 ? ColorTranslator.FromWin32(FonColor) : (Color?)null, withDuplicates, outScreen);
+                		return SearchBitmap(Small, Big, Deviation / 255d, Accuracy, (ushort)CountImage, bgColor, withDuplicates, outScreen);
                 	else
                 		return FindBitmap(Small, Big, CountImage, Accuracy, Deviation, CountAttempts, FonColor);
                 }
@@ -354,7 +356,7 @@ namespace psClick {
                         Bitmap BigTmp = new Bitmap(bitmapParts[i]);
                         Bitmap SmallTmp = new Bitmap(Small);
                         if (VersionFind == 1)
-                        	t[i] = new Task<List<Hashtable>>(() => SearchBitmap(SmallTmp, BigTmp, Deviation / 255d, Accuracy, (ushort)CountImage, FonColor > -1 ? ColorTranslator.FromWin32(FonColor) : (Color?)null, withDuplicates, outScreen, true));
+                        	t[i] = new Task<List<Hashtable>>(() => SearchBitmap(SmallTmp, BigTmp, Deviation / 255d, Accuracy, (ushort)CountImage, bgColor, withDuplicates, outScreen, true));
                         else
                         	t[i] = new Task<List<Hashtable>>(() => FindBitmap(SmallTmp, BigTmp, CountImage, Accuracy, Deviation, CountAttempts, FonColor, true));
                     }

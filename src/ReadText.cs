@@ -1276,7 +1276,7 @@ namespace psClick
                     else if (ReturnString[i] == '\r')
                     {
                         TmpHashTable["Symbol"] = '\r'; Result.Insert(i, TmpHashTable);
-                        TmpHashTable = new Hashtable(TmpHashTable, StringComparer.Create(System.Globalization.CultureInfo.CurrentCulture, true)) { ["Symbol"] = '\n' }; i++; Result.Insert(i, TmpHashTable);
+                        TmpHashTable = (Hashtable)TmpHashTable.Clone(); TmpHashTable["Symbol"] = '\n'; i++; Result.Insert(i, TmpHashTable);
                     }
                 }
             }

@@ -33,8 +33,7 @@ namespace TelegramServer
                 }
                 catch (Exception e)
                 {
-                    status = 400;
-                    answer = Error("Bad Request: " + e.Message);
+                    answer = BadRequest(ref status, e.Message);
                 }
                 var bytes = Encoding.UTF8.GetBytes(answer);
                 context.Response.StatusCode = status;
@@ -127,12 +126,7 @@ namespace TelegramServer
         static string BadRequest(ref int status, string description)
         {
             status = 400;
-            return Error("Bad Request: " + description);
-        }
-
-        static string Error(string description)
-        {
-            return "{\"ok\":false,\"error_code\":400,\"description\":" + Quote(description) + "}";
+            return "{\"ok\":false,\"error_code\":400,\"description\":" + Quote("Bad Request: " + description) + "}";
         }
 
         static string Quote(string value)

@@ -221,13 +221,13 @@ static Atom atom(const char *name) { return XInternAtom(display, name, False); }
 
 static int is_above(Window w)
 {
-    Atom type, *states = NULL;
+    Atom type, *states = NULL, flag = atom("_NET_WM_STATE_ABOVE");
     int format, above = 0;
     unsigned long count = 0, after;
     if (XGetWindowProperty(display, w, atom("_NET_WM_STATE"), 0, 64, False, XA_ATOM, &type, &format, &count, &after,
             (unsigned char **)&states) == Success && states) {
         for (unsigned long i = 0; i < count; i++)
-            if (states[i] == atom("_NET_WM_STATE_ABOVE")) above = 1;
+            if (states[i] == flag) above = 1;
         XFree(states);
     }
     return above;

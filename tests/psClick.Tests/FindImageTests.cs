@@ -55,14 +55,13 @@ namespace psClick.Tests
         [Fact]
         public void SearchBitmapDropsOverlappingHitsUnlessDuplicatesAreAsked()
         {
-            var block = Filled(4, 4, Color.Black);
             var big = new Bitmap(20, 10, Rgb24);
             using (var g = Graphics.FromImage(big))
             {
                 g.Clear(Color.White);
                 g.FillRectangle(Brushes.Black, 5, 2, 6, 4);
             }
-            var template = block.Clone(new Rectangle(0, 0, 4, 4), Rgb24);
+            var template = Filled(4, 4, Color.Black, Rgb24);
 
             Assert.Single(FindImage.SearchBitmap(template, (Bitmap)big.Clone(), 0, 100, 0, null, false, false));
             Assert.Equal(3, FindImage.SearchBitmap(template, big, 0, 100, 0, null, true, false).Count);
