@@ -92,9 +92,9 @@ namespace psClick {
             	Bitmap bmp = new Bitmap(bigBmp.Width + width * 2, bigBmp.Height + height * 2);
             	Graphics graph = Graphics.FromImage(bmp);
             	graph.DrawImage(bigBmp, width, height);
-            	// Disposes the caller's bitmap and replaces it with the padded copy. The caller
-            	// must not use bigBmp after an outScreen search.
-            	bigBmp.Dispose();
+            	// Replaces bigBmp with the padded copy. The caller's bitmap is disposed only when
+            	// DisposeBitmapBig is set; the padded copy is always disposed at the end.
+            	if (DisposeBitmapBig) bigBmp.Dispose();
             	bigBmp = new Bitmap(bmp);
             	graph.Dispose();
             	bmp.Dispose();
@@ -261,6 +261,8 @@ namespace psClick {
             // they own.
             if (DisposeBitmapBig) {
             	smallBmp.Dispose();
+            	bigBmp.Dispose();
+            } else if (outScreen) {
             	bigBmp.Dispose();
             }
 

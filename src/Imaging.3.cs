@@ -61,12 +61,12 @@ namespace psClick
         public static Bitmap GetImageDesktop()
         {
             // Составляем интерфейс с DXGI
-            var factory = new Factory1();
+            using var factory = new Factory1();
             // Only adapter 0 and output 0 are used, so other monitors are never captured.
-            Adapter1 adapter = factory.GetAdapter1(0);
-            Device device = new Device(adapter);// Получаем устройство графического рендеринга
-            Output output = adapter.GetOutput(0);// Получаем выход
-            var output1 = output.QueryInterface<Output1>();
+            using Adapter1 adapter = factory.GetAdapter1(0);
+            using Device device = new Device(adapter);// Получаем устройство графического рендеринга
+            using Output output = adapter.GetOutput(0);// Получаем выход
+            using var output1 = output.QueryInterface<Output1>();
             // Получаем координаты экрана
             int width = output.Description.DesktopBounds.Right;
             int height = output.Description.DesktopBounds.Bottom;
@@ -98,8 +98,7 @@ namespace psClick
                     out OutputDuplicateFrameInformation frameInfo,
                     out desktopResource);
                 // On timeout or failure an empty transparent bitmap is returned instead of null.
-                // The device, output and factory objects are not disposed on this path or on the
-                // normal one.
+                // The device, output and factory objects are disposed on leaving the method.
                 if (resr != Result.Ok)
                 {
                     // Возвращаем пустой bitmap
@@ -123,7 +122,9 @@ namespace psClick
                 IntPtr sourcePtr = mappedResource.DataPointer;
                 IntPtr destPtr = mapDest.Scan0;
                 // Копируем данные (32 бита на пиксель)
-                Utilities.CopyMemory(destPtr, sourcePtr, mappedResource.RowPitch * height);
+                // row by row, since a row of the texture (RowPitch) may be wider than width * 4.
+                for (int y = 0; y < height; y++)
+                    Utilities.CopyMemory(destPtr + y * mapDest.Stride, sourcePtr + y * mappedResource.RowPitch, width * 4);
                 bitmap.UnlockBits(mapDest);
                 // Освобождеам память ресурса
                 device.ImmediateContext.UnmapSubresource(screenTexture, 0);

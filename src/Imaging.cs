@@ -119,8 +119,6 @@ namespace psClick
             int length = Math.Abs(clearImageData.Stride) * height;
             byte[] rgbValues = new byte[length];
             Marshal.Copy(clearPtr, rgbValues, 0, length);
-            // The bits are unlocked here while clearPtr is kept and written to again further down.
-            ClearImage.UnlockBits(clearImageData);
             // -------------------------------------------------------------------------------
             int wh = width * height;
             // The sums are kept in int per channel, so even thousands of pictures cannot overflow:
@@ -165,6 +163,7 @@ namespace psClick
             }
             // Заполняем Bitmap попиксельным усреднением
             Marshal.Copy(rgbValues, 0, clearPtr, length);
+            ClearImage.UnlockBits(clearImageData);
             // Удаляем ненужные копии изображений
             for (int a = 0; a < widthCount; a++) cloneImages[a].Dispose();
             // -------------------------------------------------------------------------------

@@ -510,7 +510,7 @@ namespace psClick
                                 float percintR = (100f - (100f - (100f / ratio)) - massPercent) / 100f;
 
                                 if (percintR < ScrollIntellectAccuracy)
-                                    break;
+                                    continue;
 
                                 float percentR;
                                 if (ratioA[cC] > BaseSymbol[q].Ratio)
@@ -576,6 +576,7 @@ namespace psClick
                     if (curBmp.Width < MinSize.Width || curBmp.Height < MinSize.Height)
                     {
                         Output.Clear();
+                        curBmp.Dispose();
                         return Output;
                     }
 
@@ -660,6 +661,7 @@ namespace psClick
                     if (cropRect1.Width < MinSize.Width || cropRect1.Height < MinSize.Height)
                     {
                         Output.Clear();
+                        curBmp.Dispose();
                         return Output;
                     }
 
@@ -702,7 +704,8 @@ namespace psClick
                     // Cut the accepted columns off the left and keep the rest at full height.
                     rectSS = new Rectangle(symSI, 0, curBmp.Width - symSI, curBmp.Height);
 
-                    curBmp = curBmp.Clone(rectSS, OutputTmp.PixelFormat);
+                    using (Bitmap prevBmp = curBmp)
+                        curBmp = prevBmp.Clone(rectSS, OutputTmp.PixelFormat);
 
                     Rectangle cropRect = new Rectangle(
                         0,
@@ -711,17 +714,18 @@ namespace psClick
                         curBmp.Height
                     );
 
-                    // The remainder is trimmed again so the next search starts at its first ink
-                    // column.
+                    // The remainder is trimmed again to its first and last ink rows.
                     ReadText.NewSymbolSizeCalculate(ref cropRect, curBmp);
 
-                    curBmp = curBmp.Clone(cropRect, OutputTmp.PixelFormat);
+                    using (Bitmap prevBmp = curBmp)
+                        curBmp = prevBmp.Clone(cropRect, OutputTmp.PixelFormat);
 
                     // As above, a leftover piece too small to be a character discards every
                     // character found so far.
                     if (curBmp.Width < MinSize.Width || curBmp.Height < MinSize.Height)
                     {
                         Output.Clear();
+                        curBmp.Dispose();
                         return Output;
                     }
 
@@ -733,6 +737,7 @@ namespace psClick
                 }
             }
 
+            curBmp.Dispose();
             return Output;
         }
 

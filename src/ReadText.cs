@@ -70,7 +70,7 @@ namespace psClick
             Bitmap Bmp = new Bitmap(ImgInput.Width + 2, ImgInput.Height + 2);
             using (Graphics G = Graphics.FromImage(Bmp))
             {
-                G.FillRectangle(new SolidBrush(Color.White), new Rectangle(0, 0, Bmp.Width, Bmp.Height));
+                G.FillRectangle(Brushes.White, new Rectangle(0, 0, Bmp.Width, Bmp.Height));
                 G.DrawImage(ImgInput, 1, 1);
             }
 

@@ -378,6 +378,8 @@ namespace psClick
                 if (pixelColor == 0) IS += "0";
                 else IS += "1";
             }
+            GraphSmall.Dispose();
+            SmallImg.Dispose();
 
             return IS;
         }
@@ -970,6 +972,8 @@ namespace psClick
                 {
                     SymbolLineY[i].End = SymbolLineY[i + 1].End;
                     SymbolLineY.RemoveAt(i + 1);
+                    // The merged line is compared with the next span too.
+                    i--;
                 }
             }
 
@@ -1064,6 +1068,8 @@ namespace psClick
             // The bits stay locked until the final pixels are written back.
             Marshal.Copy(NEWIMGdata, 0, NEWIMGptr, NEWIMGbytes);
             NewImg.UnlockBits(NEWIMGbmpData);
+            BlackBrush.Dispose();
+            WhiteBrush.Dispose();
             gr.Dispose();
             Img.Dispose();
 

@@ -64,7 +64,7 @@ namespace psClick {
       info.WindowStyle = ProcessWindowStyle.Hidden;
       info.Arguments = hwnd.ToString();
       info.UseShellExecute = false;
-      Process.Start(info);
+      Process.Start(info).Dispose();
       return;
 
     }

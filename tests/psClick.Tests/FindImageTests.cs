@@ -77,6 +77,8 @@ namespace psClick.Tests
             var result = Assert.Single(results);
             Assert.Equal(new Point(-1, -1), result["Location"]);
             Assert.Equal(new Point(0, 0), result["FirstPixel"]);
+            // The caller's picture is left as it was.
+            Assert.Equal(Color.White.ToArgb(), big.GetPixel(29, 19).ToArgb());
         }
 
         [Fact]
