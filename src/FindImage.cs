@@ -46,24 +46,23 @@ namespace psClick {
             int gapSmall = smallBmpDataStride - smallBmpWidthBytes;
             bool bgColorceckFlag = bgColor != null;
             int ignoreAmount = 0;
-            int colorB = 0;
+            int colorR = 0;
             int colorG = 0;
-            int colorV = 0;
+            int colorB = 0;
             // Если указан цвет для игнорирования, ищем количество таких пикселов
             if (bgColor != null) {
-            	colorB = bgColor.Value.R;
+            	colorR = bgColor.Value.R;
             	colorG = bgColor.Value.G;
-            	colorV = bgColor.Value.B;
+            	colorB = bgColor.Value.B;
             	int colorOffset = 0;
             	for (int smallRows = 0; smallRows < smallBmpHeight; smallRows++) {
             		for (int smallColumns = 0; smallColumns < smallBmpWidth; smallColumns++) {
-            			// LockBits in Format24bppRgb stores each pixel as B, G, R. colorB holds
-            			// the red value and colorV the blue, so the first byte is compared with
-            			// colorV.
-            			bool pixelsFlagB = smallPtr[colorOffset++] == colorV;
+            			// LockBits in Format24bppRgb stores each pixel as B, G, R, so the first
+            			// byte is compared with colorB.
+            			bool pixelsFlagB = smallPtr[colorOffset++] == colorB;
             			bool pixelsFlagG = smallPtr[colorOffset++] == colorG;
-            			bool pixelsFlagV = smallPtr[colorOffset++] == colorB;
-            			if (pixelsFlagB && pixelsFlagG && pixelsFlagV) {
+            			bool pixelsFlagR = smallPtr[colorOffset++] == colorR;
+            			if (pixelsFlagB && pixelsFlagG && pixelsFlagR) {
             				ignoreAmount++;
             			}
             		}
@@ -142,10 +141,10 @@ namespace psClick {
             		for (int smallHeight = 0; smallHeight < smallBmpHeight; smallHeight++) {
             			foundflag = true;
             			for (int smallWidth = 0; smallWidth < smallBmpWidth; smallWidth++) {
-            				bool blueB = true;
+            				bool pixelMatches = true;
             				// Background pixels of the template are skipped. They count neither as
             				// matches nor against the budget.
-            				if (bgColorceckFlag && smallPtr[offset] == colorV && smallPtr[offset + 1] == colorG && smallPtr[offset + 2] == colorB) {
+            				if (bgColorceckFlag && smallPtr[offset] == colorB && smallPtr[offset + 1] == colorG && smallPtr[offset + 2] == colorR) {
             					_memOffset += 3;
             					offset += 3;
             					continue;
@@ -156,13 +155,13 @@ namespace psClick {
             					int smallId = offset + inputColor;
             					// Если отклонение от цвета слишком большое, цвета не равны
             					if ((bigPtr[bigId] + sizeTolerance) < smallPtr[smallId] || (bigPtr[bigId] - sizeTolerance) > smallPtr[smallId]) {
-            						blueB = false;
+            						pixelMatches = false;
             						break;
             					}
             				}
 
             				// Если толерантность превышена, выходим
-            				if (!blueB) {
+            				if (!pixelMatches) {
             					_ignoreAmount--;
 
             					// The candidate is rejected only after more than minPixels

@@ -291,18 +291,18 @@ namespace psClick
                 for (int bx = 0; bx < widthImg; bx++)
                 {
                     // Раскладываем пиксель на каналы
-                    int blue_ = massPixel[bx, by] & 255;
+                    int red_ = massPixel[bx, by] & 255;
                     int green_ = (massPixel[bx, by] >> 8) & 255;
-                    int red_ = massPixel[bx, by] >> 16;
+                    int blue_ = massPixel[bx, by] >> 16;
                     // Проверяем текущий пиксель на все цвета в списке для поиска (listMinMax)
                     for (int i = 0; i < count_ListColor; i++)
                     {
-                        if (blue_ >= ColorMinMaxList[i].Rmin
-                            && blue_ <= ColorMinMaxList[i].Rmax
+                        if (red_ >= ColorMinMaxList[i].Rmin
+                            && red_ <= ColorMinMaxList[i].Rmax
                             && green_ >= ColorMinMaxList[i].Gmin
                             && green_ <= ColorMinMaxList[i].Gmax
-                            && red_ >= ColorMinMaxList[i].Bmin
-                            && red_ <= ColorMinMaxList[i].Bmax)
+                            && blue_ >= ColorMinMaxList[i].Bmin
+                            && blue_ <= ColorMinMaxList[i].Bmax)
                         {
                             // Flag для прерывания одного цикла, если область уже была проверена
                             bool IsBreak2 = false;
@@ -354,15 +354,15 @@ namespace psClick
                                     // Проверяем пиксели, которые входят
                                     for (int k = 0; k < count_ListColor; k++)
                                     {
-                                        int blue_o = massPixel[bx + bx_o, by + by_o] & 255;
+                                        int red_o = massPixel[bx + bx_o, by + by_o] & 255;
                                         int green_o = (massPixel[bx + bx_o, by + by_o] >> 8) & 255;
-                                        int red_o = massPixel[bx + bx_o, by + by_o] >> 16;
-                                        if (blue_o >= ColorMinMaxList[k].Rmin
-                                            && blue_o <= ColorMinMaxList[k].Rmax
+                                        int blue_o = massPixel[bx + bx_o, by + by_o] >> 16;
+                                        if (red_o >= ColorMinMaxList[k].Rmin
+                                            && red_o <= ColorMinMaxList[k].Rmax
                                             && green_o >= ColorMinMaxList[k].Gmin
                                             && green_o <= ColorMinMaxList[k].Gmax
-                                            && red_o >= ColorMinMaxList[k].Bmin
-                                            && red_o <= ColorMinMaxList[k].Bmax)
+                                            && blue_o >= ColorMinMaxList[k].Bmin
+                                            && blue_o <= ColorMinMaxList[k].Bmax)
                                         {
                                             // A pixel that falls within several colour ranges is
                                             // counted once for each of them, both in countExist

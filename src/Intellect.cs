@@ -284,9 +284,9 @@ namespace psClick
                 }
 
                 int symI = 0;
-                int symSI = 0;
-                int symSX = 0;
-                int symSY = 0;
+                int symWidth = 0;
+                int symHeight = 0;
+                int symY = 0;
 
                 // Widths are tried from widest to narrowest, so a wide glyph is found before a
                 // narrower prefix of it can match.
@@ -391,11 +391,10 @@ namespace psClick
                             ratioSym1 = pc;
                             symSym1 = BaseSymbol[i].Symbol;
                             symI = i;
-                            // symSI is the accepted width in columns, symSX the trimmed height and
-                            // symSY the vertical position relative to the original rectangle.
-                            symSI = col + 1;
-                            symSX = imgH[col];
-                            symSY = imgY[col] + ssY;
+                            // symY is the vertical position relative to the original rectangle.
+                            symWidth = col + 1;
+                            symHeight = imgH[col];
+                            symY = imgY[col] + ssY;
                         }
                     }
 
@@ -477,14 +476,14 @@ namespace psClick
 
                                     ratioSym1 = pc;
                                     symSym1 = BaseSymbol[symI].Symbol;
-                                    symSI = bP + 1;
-                                    symSX = imgH[bP];
-                                    symSY = imgY[bP] + ssY;
+                                    symWidth = bP + 1;
+                                    symHeight = imgH[bP];
+                                    symY = imgY[bP] + ssY;
                                 }
                             }
 
                             // Index of the crop at the finally chosen width.
-                            var cC = symSI - 1;
+                            var cC = symWidth - 1;
 
                             // Every base entry with the same character is rescored at the chosen
                             // width, and the best score is kept, so several reference glyphs for
@@ -681,28 +680,25 @@ namespace psClick
                 {
                     // The X offset is the total width already consumed; the Y offset comes from
                     // the trimmed crop of the accepted character.
-                    Point location = new Point(SymbolPos[index].X + ssX, SymbolPos[index].Y + symSY);
-
-                    var width = symSI;
-                    var height = symSX;
+                    Point location = new Point(SymbolPos[index].X + ssX, SymbolPos[index].Y + symY);
 
                     Output.Add(new Symbols()
                     {
                         Symbol = symSym1,
                         Percent = (ratioSym1 / 100),
                         Location = location,
-                        Width = width,
-                        Height = height,
+                        Width = symWidth,
+                        Height = symHeight,
                         TypeSymbol = 2
                     });
 
                     // Nothing is left to the right of the accepted character, so splitting is
                     // complete.
-                    if (curBmp.Width - symSI < 1)
+                    if (curBmp.Width - symWidth < 1)
                         break;
 
                     // Cut the accepted columns off the left and keep the rest at full height.
-                    rectSS = new Rectangle(symSI, 0, curBmp.Width - symSI, curBmp.Height);
+                    rectSS = new Rectangle(symWidth, 0, curBmp.Width - symWidth, curBmp.Height);
 
                     using (Bitmap prevBmp = curBmp)
                         curBmp = prevBmp.Clone(rectSS, OutputTmp.PixelFormat);
@@ -733,7 +729,7 @@ namespace psClick
                     // original rectangle.
                     ssY = ssY + (cropRect.Y - rectSS.Y);
                     rectSS = cropRect;
-                    ssX = ssX + symSI;
+                    ssX = ssX + symWidth;
                 }
             }
 

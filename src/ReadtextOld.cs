@@ -146,17 +146,15 @@ namespace psClick
             Int32 RemoveNoise3 = Settings[16];
             Int32 ValueRemoveNoise3 = Settings[17];
             Int32 Inversion = Settings[18];
-            Int32 SymbSAR = Settings[19];
-            Int32 SymbR = Settings[20];
-            Int32 SymbSRM = Settings[21];
-            Int32 SymbIm = Settings[22];
+            Int32 TypeRus = Settings[19];
+            Int32 TypeEn = Settings[20];
+            Int32 TypeNum = Settings[21];
+            Int32 TypeOther = Settings[22];
 
-            // Indexes 23 to 26 are passed to BlackWhite as the text and background colour
-            // deviation flags and amounts, in that order.
-            Int32 SpacesOutside = Settings[23];
-            Int32 MidWidth = Settings[24];
-            Int32 SpaceChar = Settings[25];
-            Int32 SpacePercent = Settings[26];
+            Int32 TextDeviation = Settings[23];
+            Int32 FonDeviation = Settings[24];
+            Int32 ValueTextDeviation = Settings[25];
+            Int32 ValueFonDeviation = Settings[26];
 
             Int32 SpaceDetection = Settings[27];
             Int32 SpaceDetectionPercent = Settings[28];
@@ -168,7 +166,7 @@ namespace psClick
                                 DeleteLineHorizontal, ValueDeleteLineHorizontal,
                                 DeleteLineVertical, ValueDeleteLineVertical,
                                 RemoveNoise1, ValuRemoveNoise1, RemoveNoise2, ValueRemoveNoise2, RemoveNoise3, ValueRemoveNoise3,
-                                Inversion, ColorText, ColorFon, SpacesOutside, MidWidth, SpaceChar, SpacePercent);
+                                Inversion, ColorText, ColorFon, TextDeviation, FonDeviation, ValueTextDeviation, ValueFonDeviation);
 
             // BlackWhite has just refilled SymbolPos, so this test covers the current image only.
             if (SymbolPos.Count < 1) return Result;
@@ -215,10 +213,10 @@ namespace psClick
                     Boolean Symbol = false;
                     // Each of the four settings turns on one template type code from 0 to 3. With
                     // all four off, nothing matches and no character is added.
-                    if (SymbSAR == 1 && BaseSymbol[i].TypeSymbol == 0) Symbol = true;
-                    if (SymbR == 1 && BaseSymbol[i].TypeSymbol == 1) Symbol = true;
-                    if (SymbSRM == 1 && BaseSymbol[i].TypeSymbol == 2) Symbol = true;
-                    if (SymbIm == 1 && BaseSymbol[i].TypeSymbol == 3) Symbol = true;
+                    if (TypeRus == 1 && BaseSymbol[i].TypeSymbol == 0) Symbol = true;
+                    if (TypeEn == 1 && BaseSymbol[i].TypeSymbol == 1) Symbol = true;
+                    if (TypeNum == 1 && BaseSymbol[i].TypeSymbol == 2) Symbol = true;
+                    if (TypeOther == 1 && BaseSymbol[i].TypeSymbol == 3) Symbol = true;
                     if (!Symbol) continue;
 
                     Int32 Count = 0;

@@ -568,14 +568,14 @@ namespace psClick
             // Every segment ends with a space, including the last one. The index mapping in
             // FieldMove relies on this.
             string FieldString = "";
-            var Weight = Field.GetUpperBound(0) + 1;
+            var Width = Field.GetUpperBound(0) + 1;
             var Height = Field.GetUpperBound(1) + 1;
 
             //Читаем по горизонтали
             if (direction == 0)
             {
                 //by rows
-                for (int i = 0; i < Weight; i++)
+                for (int i = 0; i < Width; i++)
                 {
                     for (int j = 0; j < Height; j++) FieldString = FieldString + Field[i, j].ToString();
                     FieldString += " ";
@@ -585,7 +585,7 @@ namespace psClick
             {
                 for (int i = 0; i < Height; i++)
                 {
-                    for (int j = 0; j < Weight; j++) FieldString = FieldString + Field[j, i].ToString();
+                    for (int j = 0; j < Width; j++) FieldString = FieldString + Field[j, i].ToString();
                     FieldString += " ";
                 }
             }
