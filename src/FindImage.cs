@@ -364,10 +364,9 @@ namespace psClick {
                     // Запускаем каждый поиск в отдельном потоке
                     for (i = 0; i < num; ++i)
                         t[i].Start();
-                    Task[] tasks = t;
                     // Results are read only after all tasks finish. A task that threw surfaces as
                     // an AggregateException here.
-                    Task.WaitAll(tasks);
+                    Task.WaitAll(t);
                     // Собираем полученные данные
                     var taskIndex = 0;
                     while (taskIndex < num)
@@ -1288,7 +1287,7 @@ namespace psClick {
                 		input["Location"] = new Point(i % imgWidth, i / imgWidth);
                 		// Reports the pixel's actual color, which may differ from SearchColor by
                 		// up to the deviations.
-                		input["Color"] = Color.FromArgb((int)rgbValues[i * 4 + 2], (int)rgbValues[i * 4 + 1], (int)rgbValues[i * 4]);
+                		input["Color"] = Color.FromArgb(rgbValues[i * 4 + 2], rgbValues[i * 4 + 1], rgbValues[i * 4]);
                 		FindList.Add(input);
                 		countF++;
                 		if(Count != 0 && countF == Count)

@@ -42,7 +42,7 @@ namespace psClick
             using (Graphics dest = Graphics.FromImage(screenshot))
             {
                 IntPtr hdest = dest.GetHdc();
-                User32.PrintWindow(hWnd, hdest, (uint)(3));
+                User32.PrintWindow(hWnd, hdest, 3);
 
 
                 dest.ReleaseHdc(hdest);

@@ -448,7 +448,7 @@ namespace psClick
             {
                 // Keys are case-insensitive under the current culture, so "firstpixel" finds
                 // "FirstPixel".
-                var result = new System.Collections.Hashtable((System.Collections.IEqualityComparer)System.StringComparer.Create(System.Globalization.CultureInfo.CurrentCulture, true));
+                var result = new System.Collections.Hashtable(System.StringComparer.Create(System.Globalization.CultureInfo.CurrentCulture, true));
                 result["LocationAverage"] = findLocationAverage[i];
                 result["FirstPixel"] = findLocation[i];
                 // Перебираем все запрошенные цвета и записываем в массив сколько в группе есть пикселей каждого цвета

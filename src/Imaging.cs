@@ -29,8 +29,7 @@ namespace psClick
             User32.ReleaseDC(hWnd, hdc);
             // GetPixel returns a COLORREF laid out as 0x00BBGGRR; FromWin32 reorders it, so
             // 0x000000FF becomes pure red.
-            Color retval = ColorTranslator.FromWin32(c);
-            return retval;
+            return ColorTranslator.FromWin32(c);
         }
 
 
@@ -59,7 +58,7 @@ namespace psClick
                 IntPtr hdest = dest.GetHdc();
                 // PrintWindow draws the window into the bitmap's own HDC; its return value is not
                 // checked, so a failed print still yields a bitmap of the right size.
-                User32.PrintWindow(hWnd, hdest, (uint)(3));
+                User32.PrintWindow(hWnd, hdest, 3);
 
                 
                 // The bitmap HDC must be released before the Graphics is disposed or the bitmap is

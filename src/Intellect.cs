@@ -758,8 +758,6 @@ namespace psClick
 
             PointF massPoint = ReadText.GetPointCenterMass(SymbolStr);
 
-            RecognizeSymbolSeparation resS;
-
             for (int i = 0; i < loopBaseChar; i++)
             {
                 var goOn = false;
@@ -853,14 +851,12 @@ namespace psClick
                 Symbol = Char;
             }
 
-            resS = new RecognizeSymbolSeparation()
+            return new RecognizeSymbolSeparation()
             {
                 Ratio = Ratio,
                 Symbol = Symbol,
                 Rect = SymbolPosition
             };
-
-            return resS;
         }
 
         /// <summary>

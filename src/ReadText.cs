@@ -2173,10 +2173,9 @@ namespace psClick
                 }
                 TaskNum[i].Start();
             }
-            var _task = TaskNum;
             // All tasks must finish before assembly, because each box's result is checked against
             // later boxes.
-            Task.WaitAll(_task);
+            Task.WaitAll(TaskNum);
             for (int i = 0; i < CountSymbolPos; i++)
             {
                 List<Symbols> Ls = TaskNum[i].Result;
@@ -2311,18 +2310,16 @@ namespace psClick
                                 i += SymbolsSub.Count - 1;
                             }
 
-                            // using with an empty body only disposes the temporary images and
-                            // paths.
+                            // The temporary images and paths are disposed.
                             for (int I = 0; I < ListSymbolsTmp.Count; I++)
-                                using (ListSymbolsTmp[I]) ;
+                                ListSymbolsTmp[I].Dispose();
                             for (int I = 0; I < ContourImgTest.Count; I++)
                             {
-                                using (ContourImgTest[I].ImageSymbol) ;
-                                using (ContourImgTest[I].GraphicsPathSymbol) ;
+                                ContourImgTest[I].ImageSymbol.Dispose();
+                                ContourImgTest[I].GraphicsPathSymbol.Dispose();
                             }
-                            using (BmpImgNew)
-
-                            using (TestImg) ;
+                            BmpImgNew.Dispose();
+                            TestImg.Dispose();
                         }
                     }
             for (int I = 0; I < ListSymbols.Count; I++)

@@ -180,7 +180,7 @@ namespace psClick
             Boolean Detection = Convert.ToBoolean(SpaceDetection);
             // Minimum normalised score for a two-box match to be used. A setting of 20 gives 0.8,
             // that is 205 of 256 pixels.
-            Single DetectionPercent = (Single)(1.0f - (Convert.ToSingle(SpaceDetectionPercent) / 100.0f));
+            Single DetectionPercent = 1.0f - (Convert.ToSingle(SpaceDetectionPercent) / 100.0f);
 
             for (Int32 a = 0; a < SymbolPos.Count; a++)
             {
