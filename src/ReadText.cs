@@ -454,13 +454,13 @@ namespace psClick
                 bool BeakControl = false;
                 // Type codes 0..3 match the four type checkboxes; base glyphs of an unchecked type
                 // are never scored.
-                if (TypeRusChecked && BaseSymbol[i].TypeSymbol == 0)
+                if (TypeRusChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Rus)
                     BeakControl = true;
-                if (TypeEnChecked && BaseSymbol[i].TypeSymbol == 1)
+                if (TypeEnChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.En)
                     BeakControl = true;
-                if (TypeNumChecked && BaseSymbol[i].TypeSymbol == 2)
+                if (TypeNumChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Num)
                     BeakControl = true;
-                if (TypeOtherChecked && BaseSymbol[i].TypeSymbol == 3)
+                if (TypeOtherChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Other)
                     BeakControl = true;
                 if (!BeakControl)
                     continue;
@@ -543,13 +543,13 @@ namespace psClick
                         for (int i = 0; i < CountBaseSimbol; i++)
                         {
                             bool BeakControl = false;
-                            if (TypeRusChecked && BaseSymbol[i].TypeSymbol == 0)
+                            if (TypeRusChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Rus)
                                 BeakControl = true;
-                            if (TypeEnChecked && BaseSymbol[i].TypeSymbol == 1)
+                            if (TypeEnChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.En)
                                 BeakControl = true;
-                            if (TypeNumChecked && BaseSymbol[i].TypeSymbol == 2)
+                            if (TypeNumChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Num)
                                 BeakControl = true;
-                            if (TypeOtherChecked && BaseSymbol[i].TypeSymbol == 3)
+                            if (TypeOtherChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Other)
                                 BeakControl = true;
                             // When a double-symbol list is given, only its characters may win as
                             // merged results.
@@ -665,13 +665,13 @@ namespace psClick
                         for (int i = 0; i < CountBaseSimbol; i++)
                         {
                             bool BeakControl = false;
-                            if (TypeRusChecked && BaseSymbol[i].TypeSymbol == 0)
+                            if (TypeRusChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Rus)
                                 BeakControl = true;
-                            if (TypeEnChecked && BaseSymbol[i].TypeSymbol == 1)
+                            if (TypeEnChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.En)
                                 BeakControl = true;
-                            if (TypeNumChecked && BaseSymbol[i].TypeSymbol == 2)
+                            if (TypeNumChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Num)
                                 BeakControl = true;
-                            if (TypeOtherChecked && BaseSymbol[i].TypeSymbol == 3)
+                            if (TypeOtherChecked && BaseSymbol[i].TypeSymbol == (int)Constants.SymbolTypes.Other)
                                 BeakControl = true;
                             if (CountList > 0)
                                 if (!ListDoubleSymbols.Contains(BaseSymbol[i].Symbol))

@@ -213,10 +213,10 @@ namespace psClick
                     Boolean Symbol = false;
                     // Each of the four settings turns on one template type code from 0 to 3. With
                     // all four off, nothing matches and no character is added.
-                    if (TypeRus == 1 && BaseSymbol[i].TypeSymbol == 0) Symbol = true;
-                    if (TypeEn == 1 && BaseSymbol[i].TypeSymbol == 1) Symbol = true;
-                    if (TypeNum == 1 && BaseSymbol[i].TypeSymbol == 2) Symbol = true;
-                    if (TypeOther == 1 && BaseSymbol[i].TypeSymbol == 3) Symbol = true;
+                    if (TypeRus == 1 && BaseSymbol[i].TypeSymbol == (Int32)Constants.SymbolTypes.Rus) Symbol = true;
+                    if (TypeEn == 1 && BaseSymbol[i].TypeSymbol == (Int32)Constants.SymbolTypes.En) Symbol = true;
+                    if (TypeNum == 1 && BaseSymbol[i].TypeSymbol == (Int32)Constants.SymbolTypes.Num) Symbol = true;
+                    if (TypeOther == 1 && BaseSymbol[i].TypeSymbol == (Int32)Constants.SymbolTypes.Other) Symbol = true;
                     if (!Symbol) continue;
 
                     Int32 Count = 0;
