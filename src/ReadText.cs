@@ -2310,9 +2310,8 @@ namespace psClick
                                 i += SymbolsSub.Count - 1;
                             }
 
-                            // The temporary images and paths are disposed.
-                            for (int I = 0; I < ListSymbolsTmp.Count; I++)
-                                ListSymbolsTmp[I].Dispose();
+                            // ListSymbolsTmp holds the contours' own images, so disposing each
+                            // contour's image and path frees all the temporaries.
                             for (int I = 0; I < ContourImgTest.Count; I++)
                             {
                                 ContourImgTest[I].ImageSymbol.Dispose();
